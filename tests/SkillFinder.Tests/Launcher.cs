@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net.Http;
 using System.Text;
 using System.Threading;
 
@@ -16,7 +17,17 @@ sealed class Launcher : IDisposable
 
     public readonly string Dir = Path.Combine(Path.GetTempPath(), "sf-test-" + Guid.NewGuid().ToString("N"));
     public readonly Dictionary<string, string> Env = new Dictionary<string, string>();
+    public readonly int Port = NextPort();
     readonly List<Process> started = new List<Process>();
+    static int next = 10000 + Environment.ProcessId % 1000 * 20;
+
+    /// <summary>Node.js 22 (README setup) and stubs/ first, then the system's folders.</summary>
+    public static readonly string FullPath = Path.Combine(Repo, ".node", "node_modules", ".bin") + ":" + Path.Combine(Repo, "stubs") + ":/usr/bin:/bin";
+    /// <summary>No Node.js at all: the launcher stops at its check right after installing.</summary>
+    public static readonly string NoNode = Path.Combine(Repo, "stubs");
+
+    /// <summary>A port of this test's own, outside the development ports.</summary>
+    public static int NextPort() { return Interlocked.Increment(ref next); }
 
     public Launcher()
     {
@@ -26,7 +37,12 @@ sealed class Launcher : IDisposable
         Env["SKILL_FINDER_HOME"] = Home;
         Env["SKILL_FINDER_NO_BROWSER"] = "1";
         Env["SKILL_FINDER_DESKTOP"] = Path.Combine(Dir, "desktop");
+        Env["SKILL_FINDER_NO_UPDATE"] = "1";
+        Env["PORT"] = Port.ToString();
+        Env["PATH"] = FullPath;
     }
+
+    public string HomeExe { get { return Path.Combine(Home, "SkillFinder.exe"); } }
 
     public string Home { get { return Path.Combine(Dir, "home"); } }
 
@@ -37,18 +53,61 @@ sealed class Launcher : IDisposable
         return d;
     }
 
-    /// <summary>A download folder: the exe beside package.json, server/src/index.ts and web/dist/index.html.</summary>
+    /// <summary>A download folder: the built exe beside stubs/app with this version.</summary>
     public string Frame(string name, string version)
     {
         string f = Path.Combine(Dir, name);
-        Directory.CreateDirectory(Path.Combine(f, "server", "src"));
-        Directory.CreateDirectory(Path.Combine(f, "web", "dist"));
-        File.WriteAllText(Path.Combine(f, "package.json"), "{ \"name\": \"skill-finder\", \"version\": \"" + version + "\" }\n");
-        File.WriteAllText(Path.Combine(f, "server", "src", "index.ts"), "");
-        File.WriteAllText(Path.Combine(f, "web", "dist", "index.html"), "<!doctype html>\n");
+        Copy(Path.Combine(Repo, "stubs", "app"), f);
+        string pkg = Path.Combine(f, "package.json");
+        File.WriteAllText(pkg, File.ReadAllText(pkg).Replace("4.2.2", version));
         File.Copy(Exe, Path.Combine(f, "SkillFinder.exe"));
         return f;
     }
+
+    static void Copy(string from, string to)
+    {
+        Directory.CreateDirectory(to);
+        foreach (string file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+        foreach (string dir in Directory.GetDirectories(from)) Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
+    }
+
+    /// <summary>Installs a frame of this version into Home; Node.js is left off PATH so it stops there.</summary>
+    public void Install(string version)
+    {
+        string path = Env["PATH"];
+        Env["PATH"] = NoNode;
+        Run r = Wait(Path.Combine(Frame("frame-" + version, version), "SkillFinder.exe"));
+        Env["PATH"] = path;
+        Xunit.Assert.Contains("Node.js가 설치되어 있지 않습니다", r.Out);
+    }
+
+    /// <summary>What GET /api/health on this port answers, or null.</summary>
+    public static string Health(int port)
+    {
+        try
+        {
+            using (HttpClient c = new HttpClient())
+            {
+                c.Timeout = TimeSpan.FromSeconds(3);
+                return c.GetStringAsync("http://127.0.0.1:" + port + "/api/health").Result;
+            }
+        }
+        catch (Exception) { return null; }
+    }
+
+    /// <summary>Waits until the server on port answers this version.</summary>
+    public static void Answers(int port, string version)
+    {
+        string got = null;
+        for (int i = 0; i < 300; i++)
+        {
+            got = Health(port);
+            if (got != null && got.Contains("\"appVersion\":\"" + version + "\"")) return;
+            Thread.Sleep(200);
+        }
+        throw new Exception("port " + port + " answers " + (got ?? "nothing") + ", not " + version);
+    }
+
 
     /// <summary>Starts mono EXE ARGS; output is collected in Out (stdout and stderr).</summary>
     public Run Start(string exe, params string[] args)
@@ -80,12 +139,18 @@ sealed class Launcher : IDisposable
         return r;
     }
 
-    public void Dispose()
+    /// <summary>Ends every process started here, with all they started.</summary>
+    public void KillAll()
     {
         foreach (Process p in started)
         {
             try { p.Kill(true); p.WaitForExit(10000); } catch (Exception) { }
         }
+    }
+
+    public void Dispose()
+    {
+        KillAll();
         try { Directory.Delete(Dir, true); } catch (Exception) { }
     }
 }

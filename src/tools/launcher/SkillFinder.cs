@@ -787,7 +787,7 @@ static class SkillFinderLauncher
         string dataDir = DataDir(home);
         string envPath = EnvPath(home);
 
-        ProcessStartInfo psi = new ProcessStartInfo("node", "--disable-warning=ExperimentalWarning \"server\\src\\index.ts\"");
+        ProcessStartInfo psi = new ProcessStartInfo("node", "--disable-warning=ExperimentalWarning \"" + Path.Combine("server", "src", "index.ts") + "\"");
         psi.WorkingDirectory = src;
         psi.UseShellExecute = false;
         psi.EnvironmentVariables["PORT"] = port.ToString();
@@ -1004,8 +1004,8 @@ static class SkillFinderLauncher
 
     static bool SamePath(string a, string b)
     {
-        string x = Path.GetFullPath(a).TrimEnd('\\');
-        string y = Path.GetFullPath(b).TrimEnd('\\');
+        string x = Path.GetFullPath(a).TrimEnd(Path.DirectorySeparatorChar);
+        string y = Path.GetFullPath(b).TrimEnd(Path.DirectorySeparatorChar);
         return string.Equals(x, y, StringComparison.OrdinalIgnoreCase);
     }
 
