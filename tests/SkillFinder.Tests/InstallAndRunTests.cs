@@ -120,12 +120,12 @@ public class InstallAndRunTests
         using (Launcher l = new Launcher())
         using (Process x = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1024x768x24") { RedirectStandardOutput = true }))
         {
-            l.Env["DISPLAY"] = ":" + x.StandardOutput.ReadLine();
-            l.Install("1.0.0");
             TcpListener held = new TcpListener(IPAddress.Loopback, l.Port);
-            held.Start();
             try
             {
+                l.Env["DISPLAY"] = ":" + x.StandardOutput.ReadLine();
+                l.Install("1.0.0");
+                held.Start();
                 Run chosen = l.Start(l.HomeExe);
                 Press(l, "Return");
                 chosen.WaitFor("서버를 켜는 중");
@@ -135,7 +135,6 @@ public class InstallAndRunTests
                 Launcher.Answers(port, "1.0.0");
                 l.KillAll();
 
-                File.Delete(Path.Combine(l.Home, "port.txt"));
                 Run cancelled = l.Start(l.HomeExe);
                 Press(l, "Escape");
                 Assert.True(cancelled.Process.WaitForExit(30000));
