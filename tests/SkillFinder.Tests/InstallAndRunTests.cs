@@ -147,7 +147,7 @@ public class InstallAndRunTests
 
     static void Press(Launcher l, string key)
     {
-        ProcessStartInfo psi = new ProcessStartInfo("sh", "-c \"xdotool windowfocus --sync $(xdotool search --sync --name '^Skill Finder - ' | head -1) key " + key + "\"");
+        ProcessStartInfo psi = new ProcessStartInfo("sh", "-c \"xdotool windowfocus --sync $(xdotool search --sync --onlyvisible --name '^Skill Finder - ' | head -1) key " + key + "\"");
         psi.Environment["DISPLAY"] = l.Env["DISPLAY"];
         using (Process p = Process.Start(psi))
             Assert.True(p.WaitForExit(60000) && p.ExitCode == 0, "xdotool " + key);

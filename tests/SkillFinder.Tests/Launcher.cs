@@ -18,7 +18,7 @@ sealed class Launcher : IDisposable
     public readonly string Dir = Path.Combine(Path.GetTempPath(), "sf-test-" + Guid.NewGuid().ToString("N"));
     public readonly Dictionary<string, string> Env = new Dictionary<string, string>();
     public readonly int Port = NextPort();
-    readonly List<Process> started = new List<Process>();
+    readonly List<Process> started = new List<Process>(), kept = new List<Process>();
     static int next = 10000 + Environment.ProcessId % 1000 * 20;
 
     /// <summary>Node.js 22 (README setup) and stubs/ first, then the system's folders.</summary>
@@ -130,6 +130,13 @@ sealed class Launcher : IDisposable
         return r;
     }
 
+    /// <summary>Ends p, and all it started, with this test.</summary>
+    public Process Track(Process p)
+    {
+        kept.Add(p);
+        return p;
+    }
+
     /// <summary>Runs to the end (at most two minutes).</summary>
     public Run Wait(string exe, params string[] args)
     {
@@ -139,10 +146,12 @@ sealed class Launcher : IDisposable
         return r;
     }
 
-    /// <summary>Ends every process started here, with all they started.</summary>
-    public void KillAll()
+    /// <summary>Ends every launcher started here, with all they started.</summary>
+    public void KillAll() { Kill(started); }
+
+    static void Kill(List<Process> processes)
     {
-        foreach (Process p in started)
+        foreach (Process p in processes)
         {
             try { p.Kill(true); p.WaitForExit(10000); } catch (Exception) { }
         }
@@ -150,7 +159,8 @@ sealed class Launcher : IDisposable
 
     public void Dispose()
     {
-        KillAll();
+        Kill(started);
+        Kill(kept);
         try { Directory.Delete(Dir, true); } catch (Exception) { }
     }
 }

@@ -681,7 +681,7 @@ static class SkillFinderLauncher
     /// <summary>Extract the zip, but refuse any entry that resolves outside target.</summary>
     static void ExtractSafely(string zip, string target)
     {
-        string root = Path.GetFullPath(target).TrimEnd('\\') + "\\";
+        string root = Path.GetFullPath(target).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         using (ZipArchive archive = ZipFile.OpenRead(zip))
         {
             foreach (ZipArchiveEntry entry in archive.Entries)
