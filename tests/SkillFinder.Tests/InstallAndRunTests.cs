@@ -126,6 +126,12 @@ public class InstallAndRunTests
                 l.Env["DISPLAY"] = ":" + x.StandardOutput.ReadLine();
                 l.Install("1.0.0");
                 held.Start();
+                Run cancelled = l.Start(l.HomeExe);
+                Press(l, "Escape");
+                Assert.True(cancelled.Process.WaitForExit(30000));
+                Assert.Equal(1, cancelled.Exit);
+                Assert.Contains("포트를 고르지 않아", cancelled.Out);
+
                 Run chosen = l.Start(l.HomeExe);
                 Press(l, "Return");
                 chosen.WaitFor("서버를 켜는 중");
@@ -133,13 +139,6 @@ public class InstallAndRunTests
                 Assert.NotEqual(l.Port, port);
                 Assert.InRange(port, 3000, 5999);
                 Launcher.Answers(port, "1.0.0");
-                l.KillAll();
-
-                Run cancelled = l.Start(l.HomeExe);
-                Press(l, "Escape");
-                Assert.True(cancelled.Process.WaitForExit(30000));
-                Assert.Equal(1, cancelled.Exit);
-                Assert.Contains("포트를 고르지 않아", cancelled.Out);
             }
             finally { held.Stop(); x.Kill(); }
         }

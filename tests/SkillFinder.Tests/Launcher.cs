@@ -108,7 +108,6 @@ sealed class Launcher : IDisposable
         throw new Exception("port " + port + " answers " + (got ?? "nothing") + ", not " + version);
     }
 
-
     /// <summary>Starts mono EXE ARGS; output is collected in Out (stdout and stderr).</summary>
     public Run Start(string exe, params string[] args)
     {
@@ -188,11 +187,8 @@ sealed class Run
     /// <summary>Waits until the output holds text (at most a minute).</summary>
     public void WaitFor(string text)
     {
-        for (int i = 0; i < 600 && !Out.Contains(text); i++)
-        {
-            if (Process.HasExited) { Process.WaitForExit(); if (Out.Contains(text)) return; throw new Exception("ended without '" + text + "':\n" + Out); }
-            Thread.Sleep(100);
-        }
-        if (!Out.Contains(text)) throw new TimeoutException("no '" + text + "':\n" + Out);
+        for (int i = 0; i < 600 && !Out.Contains(text) && !Process.HasExited; i++) Thread.Sleep(100);
+        if (Process.HasExited) Process.WaitForExit(); // all of its output read
+        if (!Out.Contains(text)) throw new Exception("no '" + text + "':\n" + Out);
     }
 }
