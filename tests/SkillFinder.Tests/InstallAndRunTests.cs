@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Linq;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -160,7 +161,7 @@ public class InstallAndRunTests
             l.Install("1.0.0");
             string[] left = { "SkillFinder.exe.old-1", "app.old-1", "app.new", "update" };
             File.WriteAllText(Path.Combine(l.Home, left[0]), "");
-            foreach (string d in new[] { left[1], left[2], left[3] }) Directory.CreateDirectory(Path.Combine(l.Home, d));
+            foreach (string d in left.Skip(1)) Directory.CreateDirectory(Path.Combine(l.Home, d));
             l.Env["PATH"] = Launcher.NoNode;
             l.Wait(l.HomeExe);
             foreach (string name in left) Assert.False(Path.Exists(Path.Combine(l.Home, name)), name);

@@ -81,27 +81,15 @@ sealed class Launcher : IDisposable
         Xunit.Assert.Contains("Node.js가 설치되어 있지 않습니다", r.Out);
     }
 
-    /// <summary>What GET /api/health on this port answers, or null.</summary>
-    public static string Health(int port)
-    {
-        try
-        {
-            using (HttpClient c = new HttpClient())
-            {
-                c.Timeout = TimeSpan.FromSeconds(3);
-                return c.GetStringAsync("http://127.0.0.1:" + port + "/api/health").Result;
-            }
-        }
-        catch (Exception) { return null; }
-    }
-
     /// <summary>Waits until the server on port answers this version.</summary>
     public static void Answers(int port, string version)
     {
         string got = null;
         for (int i = 0; i < 300; i++)
         {
-            got = Health(port);
+            // a client of its own each time, so the client side closes first and the port is never left in TIME_WAIT
+            try { using (HttpClient c = new HttpClient { Timeout = TimeSpan.FromSeconds(3) }) got = c.GetStringAsync("http://127.0.0.1:" + port + "/api/health").Result; }
+            catch (Exception) { got = null; }
             if (got != null && got.Contains("\"appVersion\":\"" + version + "\"")) return;
             Thread.Sleep(200);
         }
