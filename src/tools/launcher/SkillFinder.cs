@@ -49,7 +49,6 @@ static class SkillFinderLauncher
     const string UpdateKeyModulus = "50og4Fe91nQ3nmlDU7rekr9MMNwiBVLBCM+7vTkq+mD0wJerPGWTcoOhgGL6iv8TQxLSv2bEBBgdQUdePolH0y93To9hM+HrVCQMhUBPmXDcfanWzFAH2XkoXJsR+oPdoESHaiFUNq34/2CzVktB4/7OPqMkJd3mUEQmq3w5HehPn4CFnPiKNM5tMG54aC9xhaFQhMqINWDFDhy/JawazHxMn5hBnlQNFZl8k9P1BzC2LbeDX9CYvqiXTs6uldBAXFbQqJ6vA0YkGsQlzvDDk/rim028c+/JRoI4j5BlRFoGZRkh7JM5+btW6+vkZBrC1hEkjB9e5eEAs5RGHWiD/IuYk06BSLFom4OsJAgN1t4eQ1hEB7gJu4rwt+RDE3NA5lkjpM+aGBEtwYC4l0P7rkRMwcZ/RKWtiFwORX55RAe+U0QqklUAS3S3L1gEP/eUBueWCCHA9Nn7EXr34avhhrmNQN0G+G7gvFiX5M48Rne1QAB125U5bSX6lqCxmIsd";
     const string UpdateKeyExponent = "AQAB";
     const int DefaultPort = 4317; // same default PORT as the server
-    // Hard cap on the update zip.
     const long MaxDownload = 52428800; // 50 MB ceiling on the update zip
 
     // Terminal command wrappers written into home\bin.
@@ -140,7 +139,7 @@ static class SkillFinderLauncher
         if (SamePath(src, home))
             return Run(home);
 
-        // Fresh frame (a download): install or replace, then start from the device.
+        // Fresh frame (a download): install or replace, then start the installed copy.
         return InstallFromDownload(src, home);
     }
 
@@ -769,7 +768,7 @@ static class SkillFinderLauncher
         }
 
         if (Environment.GetEnvironmentVariable("SKILL_FINDER_NO_UPDATE") != "1" && TryUpdate(home))
-            return Relaunch(home, true); // new version in place - run it from the device
+            return Relaunch(home, true); // new version in place - run it from the install home
 
         // The update check above runs before the free-port lookup and before
         // node starts, so an app folder a running server uses is never overwritten.
