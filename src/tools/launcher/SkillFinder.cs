@@ -111,7 +111,7 @@ static class SkillFinderLauncher
         }
 
         Console.Title = "Skill Finder";
-        System.Net.ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
+        ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
         Console.WriteLine("Skill Finder");
         Console.WriteLine("────────────────────────────────────────");
 
@@ -568,9 +568,9 @@ static class SkillFinderLauncher
             if (new FileInfo(zip).Length != bytes) throw new Exception("내려받은 크기가 다릅니다");
             if (Sha256(zip) != sha) throw new Exception("SHA-256이 다릅니다");
 
-            string un = Path.Combine(tmp, "unpacked");
-            ExtractSafely(zip, un);
-            string updated = Path.Combine(un, "skill-finder");
+            string unpacked = Path.Combine(tmp, "unpacked");
+            ExtractSafely(zip, unpacked);
+            string updated = Path.Combine(unpacked, "skill-finder");
             if (!IsApp(updated) || !File.Exists(Path.Combine(updated, "SkillFinder.exe"))
                 || ReadVersion(updated) != version)
                 throw new Exception("압축 내용이 예상과 다릅니다");
